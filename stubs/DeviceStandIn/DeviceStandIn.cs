@@ -1,0 +1,114 @@
+// Stand-in for the eddy-current sensor, which is a device and is not rebuilt here. It makes a
+// pseudo-terminal pair with socat, serves one end with the framed protocol of OPCode.cs (an
+// opcode, a two-byte little-endian length, a payload) and offers the other end as the serial
+// port that EvneRexAPI opens. It answers from the JSON description it holds.
+using System.Diagnostics;
+using System.Text;
+using System.Text.Json.Nodes;
+
+namespace DeviceStandIn;
+
+public sealed class SensorStandIn : IDisposable
+{
+    private readonly Process _socat;
+    private readonly FileStream _device;
+    private float _streamed;
+
+    /// <summary>The port to open; the stand-in serves the other end of the pair.</summary>
+    public string Port { get; }
+
+    /// <summary>The JSON description, replaced by each SEND_JSON.</summary>
+    public string Description { get; private set; }
+
+    /// <summary>Set to false to let the device fall silent, as when the link is lost.</summary>
+    public bool Answering { get; set; } = true;
+
+    /// <summary>The number of frames received so far.</summary>
+    public int Received { get; private set; }
+
+    public SensorStandIn(string description, string port)
+    {
+        Description = description;
+        Port = port;
+        string deviceEnd = port + ".device";
+        File.Delete(port);
+        File.Delete(deviceEnd);
+        _socat = Process.Start("socat", [$"pty,raw,echo=0,link={port}", $"pty,raw,echo=0,link={deviceEnd}"]);
+        if (!SpinWait.SpinUntil(() => File.Exists(port) && File.Exists(deviceEnd), 5000))
+            throw new InvalidOperationException("socat made no pseudo-terminal pair");
+        _device = new FileStream(deviceEnd, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 0);
+        new Thread(Serve) { IsBackground = true }.Start();
+    }
+
+    private void Serve()
+    {
+        try
+        {
+            byte[] header = new byte[3];
+            while (true)
+            {
+                _device.ReadExactly(header);
+                byte[] payload = new byte[header[1] | header[2] << 8];
+                _device.ReadExactly(payload);
+                Received++;
+                if (Answering)
+                    Answer(header[0], payload);
+            }
+        }
+        catch (Exception e) when (e is IOException or ObjectDisposedException)
+        {
+            // The pair was closed.
+        }
+    }
+
+    private void Answer(byte opcode, byte[] payload)
+    {
+        switch (opcode)
+        {
+            case 0x07: // KEEP_ALIVE
+                Write([0x07, 0, 0]);
+                break;
+            case 0x02: // SEND_JSON
+                Description = Encoding.ASCII.GetString(payload);
+                WriteDescription();
+                break;
+            case 0x01: // INIT
+                WriteDescription();
+                break;
+            case 0x05: // COMMAND: accepted when its byte is one of the description's Commands
+                bool known = JsonNode.Parse(Description)!["Commands"]!.AsObject()
+                    .Any(command => command.Value!.GetValue<double>() == payload[0]);
+                Write(known ? [0xFE, 0, 0] : [0x06, 0, 0]);
+                break;
+            case 0x03: // STREAM: one frame carrying a float
+                Write([0x03, 4, 0, .. BitConverter.GetBytes(_streamed++)]);
+                break;
+            case 0x04: // TERMINATE
+                Write([0x04, 0, 0]);
+                break;
+            // CLOSE and anything else get no answer.
+        }
+    }
+
+    private void WriteDescription()
+    {
+        byte[] json = Encoding.ASCII.GetBytes(Description);
+        Write([0x02, (byte)json.Length, (byte)(json.Length >> 8), .. json]);
+    }
+
+    private void Write(byte[] frame)
+    {
+        _device.Write(frame);
+        _device.Flush();
+    }
+
+    /// <summary>Blocks until socat ends.</summary>
+    public void WaitForExit() => _socat.WaitForExit();
+
+    public void Dispose()
+    {
+        _socat.Kill();
+        _socat.WaitForExit();
+        _device.Dispose();
+    }
+}

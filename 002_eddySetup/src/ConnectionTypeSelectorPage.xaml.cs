@@ -20,6 +20,7 @@ using System.Windows.Media.Media3D;
 using System.Windows.Media.Animation;
 
 using eddyCalibration.EvneRex.Interface;
+using CommunicatorInterface;
 
 using Windows.Devices.Enumeration;
 
@@ -291,11 +292,11 @@ namespace eddySetup
 
         private void TestFunction()
         {
-            if (_EvneRexAPI.SendCommand((byte)Commands.setFan))
+            if (_EvneRexAPI.SendCommand((byte)Payload.StartCalibration))
             {
                 for (int i = 0; i < 50; i++)
                 {
-                    if (!_EvneRexAPI.SendCommand((byte)Commands.setPoint, (float)i))
+                    if (!_EvneRexAPI.SendCommand((byte)Payload.SetCalibrationPoint, (float)i))
                     {
                         Trace.WriteLine("Error during setPoint loop iteration number: " + i.ToString());
                         break;
@@ -303,7 +304,7 @@ namespace eddySetup
                 }
 
             }
-            _EvneRexAPI.SendCommand((byte)Commands.stopFan);
+            _EvneRexAPI.SendCommand((byte)Payload.StopCalibration);
             _EvneRexAPI.ClosePort();
         }
 

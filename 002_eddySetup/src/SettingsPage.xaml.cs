@@ -157,9 +157,9 @@ namespace eddySetup
 
             foreach (Setting item in Settings)
             {
-                // INTERN settings are listed only while debug is true; all other settings are
+                // Hidden settings are listed only while debug is true; all other settings are
                 // always listed.
-                if (!item.tags.Contains(SettingTag.INTERN) || debug)
+                if (!item.tags.Contains(SettingTag.Hidden) || debug)
                 {
                     // A non-dropdown double array is split into one row per element. Each row has
                     // the array name as its key and the element position as its index, so an array
@@ -189,7 +189,7 @@ namespace eddySetup
                 }
                 else if (debug)
                 {
-                    // This branch only runs for INTERN settings in debug mode, and only double
+                    // This branch only runs for Hidden settings in debug mode, and only double
                     // arrays are split here.
                     if (item.type == typeof(double[]))
                     {
@@ -347,7 +347,7 @@ namespace eddySetup
                     pt = findIndex(SettingsObservable[i].key);
                 }
 
-                if (SettingsObservable[i].tags.Contains(SettingTag.DROPDOWN))
+                if (SettingsObservable[i].tags.Contains(SettingTag.Dropdown))
                 {
                     Setting elem = SettingsObservable[i];
                     // The chosen value is swapped into slot 0 of DropdownArray. For example, with

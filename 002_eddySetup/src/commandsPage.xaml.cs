@@ -53,11 +53,11 @@ namespace eddySetup
             EvneRexAPI.GetCommands();
             int subtract = 0;
             /*  
-                All commands server returns are displayed, if it's a command tagged with 'isSetting' postfix it will be displayed in the settings page.
+                All commands the server returns are displayed, except those tagged with the 'h' (Hidden) postfix, which are shown only in debug mode.
             */ 
             foreach (var command in commands)
             {   
-                if (EvneRexAPI.ParsePostfixes(command.Key).Contains(SettingTag.isSetting) == true && debug == false) 
+                if (EvneRexAPI.ParsePostfixes(command.Key).Contains(SettingTag.Hidden) == true && debug == false) 
                 {
                     // Count the hidden settings seen so far. The index below subtracts this count
                     // so it matches the button's slot in commandButtonGrids. For example, with

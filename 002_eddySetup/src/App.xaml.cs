@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace eddySetup;
+
+public partial class App : Application
+{
+}

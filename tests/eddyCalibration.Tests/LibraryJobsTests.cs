@@ -12,7 +12,7 @@ namespace eddyCalibration.Tests;
 /// </summary>
 public sealed class LibraryJobsTests : IDisposable
 {
-    private static readonly string Description = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "debug.txt"));
+    internal static readonly string Description = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "debug.txt"));
     private readonly SensorStandIn _sensor = new(Description, Path.Combine(Directory.CreateTempSubdirectory().FullName, "port"));
 
     public void Dispose() => _sensor.Dispose();

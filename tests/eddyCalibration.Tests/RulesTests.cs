@@ -12,7 +12,7 @@ namespace eddyCalibration.Tests;
 /// </summary>
 public class RulesTests
 {
-    private static readonly string Description = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "debug.txt"));
+    private static readonly string Description = LibraryJobsTests.Description;
 
     private static JsonManager Load()
     {

@@ -5,6 +5,7 @@
 using System.Diagnostics;
 using System.Text;
 using System.Text.Json.Nodes;
+using eddyCalibration.EvneRex.Interface;
 
 namespace DeviceStandIn;
 
@@ -63,37 +64,37 @@ public sealed class SensorStandIn : IDisposable
 
     private void Answer(byte opcode, byte[] payload)
     {
-        switch (opcode)
+        switch ((OPCode)opcode)
         {
-            case 0x07: // KEEP_ALIVE
-                Write([0x07, 0, 0]);
+            case OPCode.KEEP_ALIVE:
+                Write([(byte)OPCode.KEEP_ALIVE, 0, 0]);
                 break;
-            case 0x02: // SEND_JSON
+            case OPCode.SEND_JSON:
                 Description = Encoding.ASCII.GetString(payload);
                 WriteDescription();
                 break;
-            case 0x01: // INIT
+            case OPCode.INIT:
                 WriteDescription();
                 break;
-            case 0x05: // COMMAND: accepted when its byte is one of the description's Commands
+            case OPCode.COMMAND: // accepted when its byte is one of the description's Commands
                 bool known = JsonNode.Parse(Description)!["Commands"]!.AsObject()
                     .Any(command => command.Value!.GetValue<double>() == payload[0]);
-                Write(known ? [0xFE, 0, 0] : [0x06, 0, 0]);
+                Write([(byte)(known ? OPCode.ACCEPT : OPCode.DENY), 0, 0]);
                 break;
-            case 0x03: // STREAM: one frame carrying a float
-                Write([0x03, 4, 0, .. BitConverter.GetBytes(_streamed++)]);
+            case OPCode.STREAM: // one frame carrying a float
+                Write([(byte)OPCode.STREAM, 4, 0, .. BitConverter.GetBytes(_streamed++)]);
                 break;
-            case 0x04: // TERMINATE
-                Write([0x04, 0, 0]);
+            case OPCode.TERMINATE:
+                Write([(byte)OPCode.TERMINATE, 0, 0]);
                 break;
-            // CLOSE and anything else get no answer.
+            // CLOSE gets no answer.
         }
     }
 
     private void WriteDescription()
     {
         byte[] json = Encoding.ASCII.GetBytes(Description);
-        Write([0x02, (byte)json.Length, (byte)(json.Length >> 8), .. json]);
+        Write([(byte)OPCode.SEND_JSON, (byte)json.Length, (byte)(json.Length >> 8), .. json]);
     }
 
     private void Write(byte[] frame)

@@ -17,9 +17,11 @@ public sealed class LibraryJobsTests : IDisposable
 
     public void Dispose() => _sensor.Dispose();
 
+    private static CommunicatorController NewController() => new(NullLogger<CommunicatorController>.Instance);
+
     private CommunicatorController SetUpController()
     {
-        var controller = new CommunicatorController(NullLogger<CommunicatorController>.Instance);
+        var controller = NewController();
         Assert.Equal(0, controller.Setup(_sensor.Port));
         return controller;
     }
@@ -38,7 +40,7 @@ public sealed class LibraryJobsTests : IDisposable
     {
         var controller = SetUpController();
         Assert.Equal("EvneRex", controller.GetJsonElementByPropertyName("Model"));
-        var missing = new CommunicatorController(NullLogger<CommunicatorController>.Instance);
+        var missing = NewController();
         Assert.Equal(-2, missing.Setup(_sensor.Port + ".missing"));
         controller.TerminateConnection();
     }
@@ -46,7 +48,7 @@ public sealed class LibraryJobsTests : IDisposable
     [Fact]
     public void GetCommands_lists_the_description_commands_and_is_empty_before_setup()
     {
-        Assert.Empty(new CommunicatorController(NullLogger<CommunicatorController>.Instance).GetCommands());
+        Assert.Empty(NewController().GetCommands());
         var commands = SetUpController().GetCommands();
         Assert.Equal(13, commands.Count);
         Assert.Equal((byte)Payload.StartInputADCCalibration, commands["StartInputADCCalibration"]);
@@ -85,7 +87,7 @@ public sealed class LibraryJobsTests : IDisposable
     [Fact]
     public void StartCalibration_refuses_other_payloads_and_runs_only_after_setup()
     {
-        var controller = new CommunicatorController(NullLogger<CommunicatorController>.Instance);
+        var controller = NewController();
         Assert.False(controller.StartCalibration(Payload.StartCalibration, 7));
         Assert.Equal(0, controller.Setup(_sensor.Port));
         int received = _sensor.Received;
@@ -139,7 +141,7 @@ public sealed class LibraryJobsTests : IDisposable
     [Fact]
     public void TerminateConnection_disconnects_and_gives_minus_one_before_setup()
     {
-        Assert.Equal(-1, new CommunicatorController(NullLogger<CommunicatorController>.Instance).TerminateConnection());
+        Assert.Equal(-1, NewController().TerminateConnection());
         Assert.Equal(0, SetUpController().TerminateConnection());
         var api = Connect();
         Assert.True(api.ClosePort());

@@ -24,6 +24,9 @@ public sealed class SensorStandIn : IDisposable
     /// <summary>Set to false to let the device fall silent, as when the link is lost.</summary>
     public bool Answering { get; set; } = true;
 
+    /// <summary>The payload length of each streamed frame: a float's four bytes, or fewer.</summary>
+    public int StreamedLength { get; set; } = 4;
+
     /// <summary>The number of frames received so far.</summary>
     public int Received { get; private set; }
 
@@ -81,8 +84,13 @@ public sealed class SensorStandIn : IDisposable
                     .Any(command => command.Value!.GetValue<double>() == payload[0]);
                 Write([(byte)(known ? OPCode.ACCEPT : OPCode.DENY), 0, 0]);
                 break;
-            case OPCode.STREAM: // one frame carrying a float
-                Write([(byte)OPCode.STREAM, 4, 0, .. BitConverter.GetBytes(_streamed++)]);
+            case OPCode.STREAM: // three frames carrying floats, a byte a millisecond as a slow line delivers them
+                for (int frame = 0; frame < 3; frame++)
+                    foreach (byte b in (byte[])[(byte)OPCode.STREAM, (byte)StreamedLength, 0, .. BitConverter.GetBytes(_streamed++)[..StreamedLength]])
+                    {
+                        Write([b]);
+                        Thread.Sleep(1);
+                    }
                 break;
             case OPCode.TERMINATE:
                 Write([(byte)OPCode.TERMINATE, 0, 0]);

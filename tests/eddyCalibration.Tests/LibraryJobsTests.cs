@@ -139,6 +139,16 @@ public sealed class LibraryJobsTests : IDisposable
     }
 
     [Fact]
+    public void Keep_alive_ends_at_disconnect_without_reporting_a_lost_link()
+    {
+        var api = Connect(keepAlive: true);
+        var died = new ManualResetEventSlim();
+        api.SetListener((_, _) => died.Set());
+        Assert.True(api.Disconnect());
+        Assert.False(died.Wait(TimeSpan.FromSeconds(6))); // past the loop's next keep-alive
+    }
+
+    [Fact]
     public void TerminateConnection_disconnects_and_gives_minus_one_before_setup()
     {
         Assert.Equal(-1, NewController().TerminateConnection());
@@ -149,13 +159,21 @@ public sealed class LibraryJobsTests : IDisposable
     }
 
     [Fact]
-    public void A_stream_is_started_and_stopped_and_commands_still_work()
+    public async Task A_stream_is_read_to_its_end_and_commands_still_work()
     {
+        ThreadPool.SetMinThreads(16, 16); // the stream is read on pool threads, which the test runner keeps busy
         var api = Connect();
-        api.StartRead();
-        api.StopRead();
-        Assert.True(api.SendCommand("Invert"));
+        foreach (int length in new[] { 4, 2 }) // frames arriving a byte at a time, then frames too short for a float
+        {
+            _sensor.StreamedLength = length;
+            api.StartRead();
+            api.StopRead();
+            await Task.Delay(500); // the frames and the reply to TERMINATE arrive and are read
+            Assert.True(api.SendCommand("Invert"));
+        }
+        Task.Run(api.StartRead).Wait(); // as a caller without a context: disconnecting while frames still arrive ends the stream
         Assert.True(api.Disconnect());
+        await Task.Delay(200);
     }
 
     [Fact]

@@ -55,6 +55,15 @@ public class RulesTests
     }
 
     [Fact]
+    public void A_description_with_an_empty_array_loads_and_an_empty_reply_is_refused()
+    {
+        var json = new JsonManager(NullLogger.Instance);
+        Assert.False(json.ByteArray2JSON([]));
+        Assert.True(json.String2JSON(Description.Replace("\"gainValues\"", "\"empty\": [], \"gainValues\"")));
+        Assert.Equal([1, 2.5, 4], json.getSettingsDictionary().Single(s => s.name == "gainValues").values);
+    }
+
+    [Fact]
     public void UpdateSettings_rebuilds_the_settings_section_from_the_list()
     {
         var json = Load();
@@ -73,7 +82,7 @@ public class RulesTests
     }
 
     [Fact]
-    public void WaitForACK_maps_the_reply_opcodes()
+    public void WaitForACK_maps_the_reply_opcodes_and_a_stream_without_reply_fails()
     {
         using var sensor = new SensorStandIn(Description, Path.Combine(Directory.CreateTempSubdirectory().FullName, "port"));
         var link = new GenericCommunicationFunctions(sensor.Port, 1, NullLogger.Instance);
@@ -90,6 +99,8 @@ public class RulesTests
         Assert.Equal(0, link.WaitForACK());
         Assert.True(link.SendOPcode(OPCode.CLOSE));
         Assert.Equal(0, link.WaitForACK());
+        sensor.Answering = false;
+        Assert.Equal(-1, link.StartRead());
         Assert.True(link.ClosePort());
     }
 }

@@ -3,8 +3,8 @@ using Microsoft.Extensions.Logging;
 namespace CommunicatorInterface
 {
      /// <summary>
-     /// Wraps EvneRexAPI behind integer and bool results; every call except
-     /// GetJsonElementByPropertyName returns a failure value until Setup has connected.
+     /// Wraps EvneRexAPI behind integer and bool results; every call returns a failure value
+     /// until Setup has connected.
      /// </summary>
      public class CommunicatorController
     {
@@ -21,11 +21,12 @@ namespace CommunicatorInterface
 
 #pragma warning disable CA1416 // Validate platform compatibility
         /// <summary>
-        /// Returns 0 on a successful connect and -2 otherwise; on failure the new API object is
-        /// kept but setup stays as it was, so a prior success still counts.
+        /// Returns 0 on a successful connect and -2 otherwise; the connection of an earlier Setup
+        /// is closed first, and a failure leaves the controller not set up.
         /// </summary>
         public int Setup(string port = "")
         {
+            _EvneRexAPI?.Disconnect();
             _EvneRexAPI = new eddyCalibration.EvneRex.Interface.EvneRexAPI(_logger, port, 8, false);
             if (_EvneRexAPI.Connect(false))
             {
@@ -34,6 +35,7 @@ namespace CommunicatorInterface
             }
             else
             {
+                setup = false;
                 return -2;
             }
         }
@@ -182,11 +184,15 @@ namespace CommunicatorInterface
         }
 
         /// <summary>
-        /// No setup check here, so calling this before Setup dereferences a null API.
+        /// Before Setup this gives "", as for a name that is not found.
         /// </summary>
         public string GetJsonElementByPropertyName(string propertyName)
         {
-            return _EvneRexAPI.GetJsonElementByPropertyName(propertyName);
+            if (setup)
+            {
+                return _EvneRexAPI.GetJsonElementByPropertyName(propertyName);
+            }
+            return "";
         }
     }
 }

@@ -50,8 +50,8 @@ namespace CommunicatorInterface
         {
             String JsonString = Encoding.ASCII.GetString(data);
             // A trailing NUL from the device would make the JSON invalid, so one is removed; an
-            // empty array makes Last throw here, outside the try.
-            if (JsonString.Last() == 0)
+            // empty array has none and fails to parse below.
+            if (JsonString.EndsWith('\0'))
             {
                 JsonString = JsonString[0..^1];
             }
@@ -80,7 +80,7 @@ namespace CommunicatorInterface
 
         public bool String2JSON(String jsonString)
         {
-            if (jsonString.Last() == 0)
+            if (jsonString.EndsWith('\0'))
             {
                 jsonString = jsonString[0..^1];
             }
@@ -155,7 +155,8 @@ namespace CommunicatorInterface
             if (ObjectToBeSearched.ContainsKey(propertyName))
             {
                 _logger.LogInformation("yes");
-                ToBeReturned = ObjectToBeSearched[propertyName].ToString();
+                // A JSON null has no text and gives "".
+                ToBeReturned = ObjectToBeSearched[propertyName]?.ToString() ?? "";
                     return ToBeReturned;
             }
             if (ObjectToBeSearched.ToDictionary().Keys.Count == 0)
@@ -213,8 +214,6 @@ namespace CommunicatorInterface
                 if (_root != null)
                 {
                     System.Collections.Generic.Dictionary<string, System.Text.Json.Nodes.JsonNode> JsonCommands = _root["Commands"].AsObject().ToDictionary();
-                    // Logged before filling, so this always prints an empty list.
-                    _logger.LogInformation("Commands: {Commands}", string.Join(", ", _Commands.Select(kvp => $"{kvp.Key}: {kvp.Value}")));
                     foreach (var (key, node) in JsonCommands)
                     {
                         // Values are parsed as float then truncated to byte, e.g. 5.9 becomes 5; a
@@ -223,6 +222,7 @@ namespace CommunicatorInterface
                         byte value = (byte)float.Parse(node.ToString());
                         _Commands.Add(key, value);
                     }
+                    _logger.LogInformation("Commands: {Commands}", string.Join(", ", _Commands.Select(kvp => $"{kvp.Key}: {kvp.Value}")));
 
 
 
@@ -276,9 +276,9 @@ namespace CommunicatorInterface
                 {
                     case JsonValueKind.Array:
 
-                        // The first element decides the array type; an empty array throws, and
-                        // bool arrays are skipped entirely.
-                        switch (keyValuePair.Value.AsArray()[0].GetValueKind())
+                        // The first element decides the array type; an empty array has none, and it
+                        // and bool arrays are skipped entirely.
+                        switch (keyValuePair.Value.AsArray().FirstOrDefault()?.GetValueKind())
                         {
                             case JsonValueKind.True:
                                 break;

@@ -16,6 +16,11 @@ public class EvneRexAPI
     public event ConnectionDiedEventHandler ConnectionDead;
     
     Mutex Mutex = new Mutex();
+
+    /// <summary>
+    /// Cancelled by Disconnect and ClosePort to end the keep-alive loop that Connect started.
+    /// </summary>
+    CancellationTokenSource _keepAlive = new CancellationTokenSource();
     
     public EvneRexAPI(ILogger logger, string sp, int timeout = 8, bool debugMode = false)
     {
@@ -78,6 +83,7 @@ public class EvneRexAPI
                             // The keep-alive loop runs in the background and takes the mutex for
                             // each exchange, so every other request that uses the port must also
                             // hold it.
+                            _keepAlive = new CancellationTokenSource();
                             Task.Run(SendKeepAlive);
                         }
                         _logger.LogInformation(_genericCommunicationFunctions.GetJsonAsString());
@@ -93,8 +99,9 @@ public class EvneRexAPI
     public bool Disconnect()
     {
         
-        // CLOSE is sent while holding the mutex so it cannot interleave with a keep-alive
-        // exchange.
+        // The keep-alive loop is stopped, and CLOSE is sent while holding the mutex so it cannot
+        // interleave with a keep-alive exchange.
+        _keepAlive.Cancel();
         Mutex.WaitOne();
         if (_genericCommunicationFunctions.SendOPcode(OPCode.CLOSE))
         {
@@ -103,18 +110,26 @@ public class EvneRexAPI
         }
         Mutex.ReleaseMutex();
         _logger.LogInformation("Error sending");
-        // When CLOSE cannot be sent, the result is true only if the keep-alive loop has already
-        // marked the link dead.
+        // When CLOSE cannot be sent, the port is still closed, and the result is true only if the
+        // keep-alive loop has already marked the link dead.
+        _genericCommunicationFunctions.ClosePort();
         return _connectionDead;
     }
 
     public void SendKeepAlive()
     {
         // Each iteration holds the mutex across the send and the three-byte reply, then sleeps 5 s
-        // without it so commands can run in between.
+        // without it so commands can run in between. The loop ends once the token that was current
+        // when it started is cancelled.
+        CancellationToken stop = _keepAlive.Token;
         while (true)
         {
             Mutex.WaitOne();
+            if (stop.IsCancellationRequested)
+            {
+                Mutex.ReleaseMutex();
+                break;
+            }
             try
             {
                 if (_genericCommunicationFunctions.SendOPcode(OPCode.KEEP_ALIVE))
@@ -178,113 +193,150 @@ public class EvneRexAPI
     
     public bool ClosePort()
     {
+        // The keep-alive loop is stopped, and TERMINATE is sent while holding the mutex so it
+        // cannot interleave with a keep-alive exchange.
+        _keepAlive.Cancel();
+        Mutex.WaitOne();
         if (_genericCommunicationFunctions.IsPortOpen())
         {
-            // TERMINATE is sent without the mutex, so it can interleave with a running keep-alive
-            // exchange.
             _genericCommunicationFunctions.SendOPcode(OPCode.TERMINATE);
         }
+        Mutex.ReleaseMutex();
         return _genericCommunicationFunctions.ClosePort();
     }
     
     public bool SendCommand(byte command, float value)
     {
         Mutex.WaitOne();
-        if (_genericCommunicationFunctions.SendCommand(command, value))
+        try
         {
-            int res = _genericCommunicationFunctions.WaitForACK();
-            // A reply length above 3 means the device sent back a JSON description, which replaces
-            // the loaded one; a reply of 254 maps to 2 and counts as success.
-            if (res > 3)
+            if (_genericCommunicationFunctions.SendCommand(command, value))
             {
-                bool valToBeReturned = _genericCommunicationFunctions.ReadJSON(res);
-                Mutex.ReleaseMutex();
-                return valToBeReturned;            
-            }
-            else if (res == 2)
+                int res = _genericCommunicationFunctions.WaitForACK();
+                // A reply length above 3 means the device sent back a JSON description, which replaces
+                // the loaded one; a reply of 254 maps to 2 and counts as success.
+                if (res > 3)
+                {
+                    bool valToBeReturned = _genericCommunicationFunctions.ReadJSON(res);
+                    Mutex.ReleaseMutex();
+                    return valToBeReturned;            
+                }
+                else if (res == 2)
+                {
+                    Mutex.ReleaseMutex();
+                    return true;
+                }
+                else
+                {
+                    Mutex.ReleaseMutex();
+                    return false;
+                }
+            } else
             {
-                Mutex.ReleaseMutex();
-                return true;
+            Mutex.ReleaseMutex();
+            return false;
             }
-            else
-            {
-                Mutex.ReleaseMutex();
-                return false;
-            }
-        } else
+        }
+        catch
         {
-        Mutex.ReleaseMutex();
-        return false;
+            // An exception on the port must not leave the mutex held, or the keep-alive loop and
+            // every later request would wait for it forever.
+            Mutex.ReleaseMutex();
+            throw;
         }
     }
 
     public bool SendCommand(string commandName, float value)
     {
         Mutex.WaitOne();
-        byte command = _genericCommunicationFunctions.GetCommandValueFromName(commandName);
-        if (_genericCommunicationFunctions.SendCommand(command, value))
+        try
         {
-            int res = _genericCommunicationFunctions.WaitForACK();
-            if (res > 3)
+            byte command = _genericCommunicationFunctions.GetCommandValueFromName(commandName);
+            if (_genericCommunicationFunctions.SendCommand(command, value))
             {
-                bool valToBeReturned = _genericCommunicationFunctions.ReadJSON(res);
-                Mutex.ReleaseMutex();
-                return valToBeReturned;            
-            }
-            else if (res == 2)
+                int res = _genericCommunicationFunctions.WaitForACK();
+                if (res > 3)
+                {
+                    bool valToBeReturned = _genericCommunicationFunctions.ReadJSON(res);
+                    Mutex.ReleaseMutex();
+                    return valToBeReturned;            
+                }
+                else if (res == 2)
+                {
+                    Mutex.ReleaseMutex();
+                    return true;
+                }
+                else
+                {
+                    Mutex.ReleaseMutex();
+                    return false;
+                }
+            } else
             {
-                Mutex.ReleaseMutex();
-                return true;
+            Mutex.ReleaseMutex();
+            return false;
             }
-            else
-            {
-                Mutex.ReleaseMutex();
-                return false;
-            }
-        } else
+        }
+        catch
         {
-        Mutex.ReleaseMutex();
-        return false;
+            Mutex.ReleaseMutex();
+            throw;
         }
     }
     
     public bool SendCommand(byte command)
     {
         Mutex.WaitOne();
-        if (_genericCommunicationFunctions.SendCommand(command))
+        try
         {
-            int res = _genericCommunicationFunctions.WaitForACK();
-            if (res > 3)
+            if (_genericCommunicationFunctions.SendCommand(command))
             {
-                bool valToBeReturned = _genericCommunicationFunctions.ReadJSON(res);
-                Mutex.ReleaseMutex();
-                return valToBeReturned;            
-            }
-            else if (res == 2)
+                int res = _genericCommunicationFunctions.WaitForACK();
+                if (res > 3)
+                {
+                    bool valToBeReturned = _genericCommunicationFunctions.ReadJSON(res);
+                    Mutex.ReleaseMutex();
+                    return valToBeReturned;            
+                }
+                else if (res == 2)
+                {
+                    Mutex.ReleaseMutex();
+                    return true;
+                }
+                else
+                {
+                    Mutex.ReleaseMutex();
+                    return false;
+                }
+            } else
             {
-                Mutex.ReleaseMutex();
-                return true;
+            Mutex.ReleaseMutex();
+            return false;
             }
-            else
-            {
-                Mutex.ReleaseMutex();
-                return false;
-            }
-        } else
+        }
+        catch
         {
-        Mutex.ReleaseMutex();
-        return false;
+            Mutex.ReleaseMutex();
+            throw;
         }
     }
 
     public bool SendCommand(string command)
     {
         Mutex.WaitOne();
-        // Mutex is re-entrant for the owning thread, so the nested SendCommand can take it again;
-        // each WaitOne is matched by its own ReleaseMutex.
-        bool retVal = SendCommand(_genericCommunicationFunctions.GetCommandValueFromName(command));
-        Mutex.ReleaseMutex();
-        return retVal;
+        try
+        {
+            // Mutex is re-entrant for the owning thread, so the nested SendCommand can take it again;
+            // each WaitOne is matched by its own ReleaseMutex.
+            bool retVal = SendCommand(_genericCommunicationFunctions.GetCommandValueFromName(command));
+            Mutex.ReleaseMutex();
+            return retVal;
+        }
+        catch
+        {
+            Mutex.ReleaseMutex();
+            throw;
+        }
     }
 
     public bool SendJson()
@@ -296,35 +348,51 @@ public class EvneRexAPI
             return DebugCommunicate(random < 50);
         }
         Mutex.WaitOne();
-        _genericCommunicationFunctions.SendJson();
-        var response = _genericCommunicationFunctions.WaitForACK();
-        // Only a reply carrying a new JSON description counts as success; a plain acknowledge
-        // returns false.
-        if (response > 3)
+        try
         {
-            bool retVal = _genericCommunicationFunctions.ReadJSON(response);
+            _genericCommunicationFunctions.SendJson();
+            var response = _genericCommunicationFunctions.WaitForACK();
+            // Only a reply carrying a new JSON description counts as success; a plain acknowledge
+            // returns false.
+            if (response > 3)
+            {
+                bool retVal = _genericCommunicationFunctions.ReadJSON(response);
+                Mutex.ReleaseMutex();
+                return retVal;
+            }
             Mutex.ReleaseMutex();
-            return retVal;
+            return false;
         }
-        Mutex.ReleaseMutex();
-        return false;
+        catch
+        {
+            Mutex.ReleaseMutex();
+            throw;
+        }
     }
     
 
     public bool SendJson(byte[] bytes)
     {
         Mutex.WaitOne();
-        _genericCommunicationFunctions.SendJson(bytes);
-        var response = _genericCommunicationFunctions.WaitForACK();
-        if (response > 3)
+        try
         {
-            bool retVal = _genericCommunicationFunctions.ReadJSON(response);
-            Mutex.ReleaseMutex();
-            return retVal;
-        }
+            _genericCommunicationFunctions.SendJson(bytes);
+            var response = _genericCommunicationFunctions.WaitForACK();
+            if (response > 3)
+            {
+                bool retVal = _genericCommunicationFunctions.ReadJSON(response);
+                Mutex.ReleaseMutex();
+                return retVal;
+            }
 
-        Mutex.ReleaseMutex();
-        return false;
+            Mutex.ReleaseMutex();
+            return false;
+        }
+        catch
+        {
+            Mutex.ReleaseMutex();
+            throw;
+        }
     }
 
     public Dictionary<string, byte> GetCommands()

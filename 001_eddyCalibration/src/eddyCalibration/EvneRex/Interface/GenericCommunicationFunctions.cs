@@ -139,8 +139,9 @@ public class GenericCommunicationFunctions
     /// </summary>
     public bool ClosePort()
     {
-        // Discard and Close throw if the port is not open, so closing an already closed port
-        // returns false instead of throwing.
+        // Discard throws if the port is not open, so closing an already closed port returns false
+        // instead of throwing; a port that fails to discard, as after the device is lost, is
+        // still closed.
         if (_serialPort != null)
         {
             try
@@ -152,6 +153,7 @@ public class GenericCommunicationFunctions
             }
             catch 
             {
+                _serialPort.Close();
                 return false;
             }
         }
@@ -198,19 +200,17 @@ public class GenericCommunicationFunctions
     public byte[] ReadBytes()
     {
         _logger.LogInformation("Reading bytes now");
-        // BytesToRead is read twice, so bytes arriving between the two reads stay in the buffer
-        // for the next read.
+        // Bytes arriving after the buffer is sized stay in the port for the next read.
         byte[] bytes = new byte[_serialPort.BytesToRead];
         try
         {
-            _serialPort.Read(bytes, 0, _serialPort.BytesToRead);
+            _serialPort.Read(bytes, 0, bytes.Length);
         }
         catch
         {
             Console.WriteLine("There was an error while reading from the port");
-            // On a read failure a 255-byte zero array is returned, which callers cannot tell apart
-            // from real data by length alone.
-            return new byte[255];
+            // On a read failure an empty array is returned, as for bytes that never came.
+            return Array.Empty<byte>();
         }
         string b = bytes.Aggregate("", (current, b) => current + (char)b);
         return bytes;
@@ -222,8 +222,8 @@ public class GenericCommunicationFunctions
     /// </summary>
     public byte[] ReadNBytes(int bytesToRead)
     {
-        // Returns an empty array when the bytes do not arrive in time; callers test for Length 0
-        // to detect a dead link.
+        // Returns an empty array when the bytes do not arrive in time or cannot be read; callers
+        // test for Length 0 to detect a dead link.
         if (WaitForNBytes(bytesToRead))
         {
             byte[] bytes = new byte[bytesToRead];
@@ -236,7 +236,7 @@ public class GenericCommunicationFunctions
             catch
             {
                 _logger.LogError("There was an error while reading from the port");
-                return new byte[255];
+                return Array.Empty<byte>();
             }
             string b = bytes.Aggregate("", (current, b) => current + (char)b);
             return bytes;
@@ -279,8 +279,7 @@ public class GenericCommunicationFunctions
                     byte[] data2 = new byte[length];
                     ReadNBytes(length);
                     // Read_Data is async void and not awaited, so it keeps reading the port stream
-                    // in the background after StartRead returns, and its exceptions are not seen
-                    // here.
+                    // in the background after StartRead returns.
                     Read_Data(_serialPort.BaseStream);
                 }
                 else
@@ -288,6 +287,10 @@ public class GenericCommunicationFunctions
                     Console.WriteLine("Wrong OP Code for data streaming");
                     return -2; // Wrong OPCode
                 }
+            }
+            else if (errorCode == 0)
+            {
+                return -1; // No reply to the stream opcode
             }
 
         }
@@ -333,27 +336,39 @@ public class GenericCommunicationFunctions
         DateTime timeOne = DateTime.Now;
         byte[] Header;
 
-        while (true)
+        try
         {
-            Header = new byte[3];
-            // ReadAsync may fill fewer bytes than asked; the header check and the following data
-            // read assume each call fills its whole buffer.
-            await s.ReadAsync(Header, 0, Header.Length);
-            // Any header other than the streaming opcode 3 ends the loop; 4 is the opcode for the
-            // end of streaming.
-            if (Header[0] != 3)
-                break;
-            int length = ((Header[2] & 255) << 8) | (Header[1] & 255);
-            byte[] data = new byte[length];
-            await s.ReadAsync(data, 0, data.Length);
-            // Each streamed frame carries a float in its first four bytes; a frame shorter than
-            // four bytes makes ToSingle throw.
-            float value = BitConverter.ToSingle(data, 0);
-            // Times the span between a value of 0 and a value of 10000.
-            if (value == 0)
-                timeOne = DateTime.Now;
-            if (value == 10000)
-                print(DateTime.Now - timeOne);
+            while (true)
+            {
+                Header = new byte[3];
+                // A frame may arrive across several reads, so each read waits until its whole
+                // buffer is filled.
+                await s.ReadExactlyAsync(Header, 0, Header.Length);
+                // Any header other than the streaming opcode 3 ends the loop; 4 is the opcode for
+                // the end of streaming.
+                if (Header[0] != 3)
+                    break;
+                int length = ((Header[2] & 255) << 8) | (Header[1] & 255);
+                byte[] data = new byte[length];
+                await s.ReadExactlyAsync(data, 0, data.Length);
+                // Each streamed frame carries a float in its first four bytes; a shorter frame
+                // holds none and is skipped.
+                if (data.Length < 4)
+                    continue;
+                float value = BitConverter.ToSingle(data, 0);
+                // Times the span between a value of 0 and a value of 10000.
+                if (value == 0)
+                    timeOne = DateTime.Now;
+                if (value == 10000)
+                    print(DateTime.Now - timeOne);
+            }
+        }
+        catch (Exception e)
+        {
+            // The port was closed or lost while streaming, which ends the stream; an async void
+            // method must not let the exception escape, as that ends the process.
+            _logger.LogError(e.Message);
+            return;
         }
 
         if (Header[0] == 4)

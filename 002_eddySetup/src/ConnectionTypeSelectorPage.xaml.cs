@@ -342,6 +342,9 @@ namespace eddySetup
             if (ConnectionTypeSelector.SelectedItem.Equals("USB"))
             {
                 PopulateCOMPortComboBox(SerialPort.GetPortNames());
+                // USB is chosen again after each disconnect, so the handler is removed before it
+                // is added, to scan once per tick.
+                AvailableSerialPortsTimer.Elapsed -= CheckSerialPorts;
                 AvailableSerialPortsTimer.Elapsed += CheckSerialPorts;
                 PreviousPorts = SerialPort.GetPortNames();
                 AvailableSerialPortsTimer.Start();

@@ -122,6 +122,9 @@ namespace eddySetup
             // The grid binds to the collection instance itself, so the later Clear and refill in
             // UpdateSettingsObservable refresh the rows without rebinding.
             SettingsListDataGrid.ItemsSource = SettingsObservable;
+            // The page sets the list up again after each update or revert, so the handler is
+            // removed before it is added, to run once per change.
+            SettingsListDataGrid.SelectionChanged -= ComboBox_SelectionChanged;
             SettingsListDataGrid.SelectionChanged += ComboBox_SelectionChanged;
             foreach (var item in SettingsListDataGrid.Columns)
             {
@@ -248,7 +251,8 @@ namespace eddySetup
                             if (s.value != tb2.Text)
                             {
                                 // The stored value always uses the dot form, which keeps it
-                                // readable by the invariant-culture parsing in serializeToDict.
+                                // readable by the invariant-culture parsing in updateSettings and
+                                // serializeToDict.
                                 s.value = tb2.Text.Replace(',', '.');
 
                                 updateSettings(s, e.Row.GetIndex());
@@ -300,7 +304,7 @@ namespace eddySetup
             else
             {
                 double val1;
-                return double.TryParse(Value, out val1);
+                return double.TryParse(Value, System.Globalization.CultureInfo.InvariantCulture, out val1);
             }
         }
 
@@ -386,7 +390,7 @@ namespace eddySetup
                     }
                     else
                     {
-                        updatedSettings[pt].values[0] = double.Parse(SettingsObservable[i].value);
+                        updatedSettings[pt].values[0] = double.Parse(SettingsObservable[i].value, System.Globalization.CultureInfo.InvariantCulture);
                     }
                 }
                 else
@@ -435,7 +439,7 @@ namespace eddySetup
                         }
                         else if (SettingsObservable[j].type == typeof(double))
                         {
-                            lst2.Add(double.Parse(SettingsObservable[i].value));
+                            lst2.Add(double.Parse(SettingsObservable[i].value, System.Globalization.CultureInfo.InvariantCulture));
                             i++;
 
                             if (i >= SettingsObservable.Count || SettingsObservable[i].key == "" || SettingsObservable[i].key != currentKey)
@@ -623,9 +627,9 @@ namespace eddySetup
                 {
                     resultDict[key] = jArray;
                     key = item.key;
-                    // resultDict keeps a reference to the array just stored, so clearing it also
-                    // empties the stored entry.
-                    jArray.Clear();
+                    // resultDict keeps a reference to the array just stored, so the next array
+                    // starts in a new one.
+                    jArray = new JsonArray();
                     var val = double.Parse(item.value, System.Globalization.CultureInfo.InvariantCulture);
                     jArray.Add(val);
                 }
@@ -663,6 +667,11 @@ namespace eddySetup
                         resultDict[item.name] = boolean;
                     }
                 }
+            }
+            // An array that runs to the end of the list is stored as well.
+            if (arrayDetected)
+            {
+                resultDict[key] = jArray;
             }
         }
 
@@ -712,7 +721,8 @@ namespace eddySetup
                     loadingAnimation.Pause();
                     Recolor();
                     Checkmark.Visibility = Visibility.Visible;
-                    // The Tick handler hides the icon on the next timer tick.
+                    // The Tick handler hides the icon on the next timer tick, then stops the timer
+                    // and removes itself.
                     timer.Tick += DisplayCheckmark;
                     timer.Start();
                 }
@@ -747,8 +757,8 @@ namespace eddySetup
 
             this.loadingAnimation.Begin();
             bool reset = false;
-            // The reset also runs on a worker thread. If it fails, the list and the spinner are
-            // left as they are.
+            // The reset also runs on a worker thread. If it fails, the list is left as it is, the
+            // spinner is hidden and the buttons are enabled again to retry.
             await Task.Run(() => reset = this.EvneRexAPI.ResetSettings());
             this.Dispatcher.Invoke(() =>
             {
@@ -765,6 +775,10 @@ namespace eddySetup
                 else
                 {
                     Trace.WriteLine("Something failed while reverting");
+                    loadingCanvas.Visibility = Visibility.Hidden;
+                    loadingAnimation.Pause();
+                    RevertButton.IsEnabled = true;
+                    UpdateButton.IsEnabled = true;
                 }
             });
 
@@ -808,10 +822,14 @@ namespace eddySetup
         public void DisplayCheckmark(object sender, EventArgs e)
         {
             Checkmark.Visibility = Visibility.Hidden;
+            timer.Stop();
+            timer.Tick -= DisplayCheckmark;
         }
         public void DisplayCross(object sender, EventArgs e)
         {
             Cross.Visibility = Visibility.Hidden;
+            timer.Stop();
+            timer.Tick -= DisplayCross;
         }
         #endregion
 

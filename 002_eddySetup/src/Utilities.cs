@@ -12,9 +12,10 @@ public class Utilities : IValueConverter
         // First check specific data types
         if (value is double)
         {
-            // Whole doubles gain a ".0" suffix, so 3 shows as "3.0" and 2.5 stays "2.5".
+            // Whole doubles gain a ".0" suffix, so 3 shows as "3.0" and 2.5 stays "2.5", in any
+            // culture.
             var val = (double)value;
-            return (val.ToString() ?? "").Contains('.') ? val.ToString() ?? "" : val.ToString() + ".0";
+            return (val.ToString(CultureInfo.InvariantCulture) ?? "").Contains('.') ? val.ToString(CultureInfo.InvariantCulture) ?? "" : val.ToString(CultureInfo.InvariantCulture) + ".0";
         }
 
         if (value == (object)"")

@@ -66,8 +66,9 @@ public class Setting
                     this.value = v ? "True" : "False";
                     break;
                 case double v:
+                    // The text uses the dot form in every culture, as edits are stored and parsed.
                     values = [v];
-                    this.value = v.ToString()!;
+                    this.value = v.ToString(System.Globalization.CultureInfo.InvariantCulture)!;
                     break;
                 default:
                     values = Array.Empty<double>();

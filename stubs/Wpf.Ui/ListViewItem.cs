@@ -1,5 +1,5 @@
 // Stand-in for the WPF-UI package's ListViewItem, which the registry here does not serve: only what
-// 002_eddySetup uses, an item whose Content is set.
+// eddySetup uses, an item whose Content is set.
 namespace Wpf.Ui.Controls;
 
 public class ListViewItem : System.Windows.Controls.ListViewItem

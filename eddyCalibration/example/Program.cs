@@ -1,5 +1,5 @@
 // Drives CommunicatorController on a serial port, such as the one the sensor stand-in prints:
-// dotnet run --project 001_eddyCalibration/example -- /tmp/eddy-sensor
+// dotnet run --project eddyCalibration/example -- /tmp/eddy-sensor
 using CommunicatorInterface;
 using Microsoft.Extensions.Logging.Abstractions;
 

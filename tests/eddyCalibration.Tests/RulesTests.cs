@@ -72,7 +72,7 @@ public class RulesTests
         settings.Single(s => s.name == "sensorName").value = "coil";
         settings.Single(s => s.name == "gainValues").values[1] = 3;
         settings.RemoveAll(s => s.name == "startOfRange");
-        Assert.True(json.setSettingsDicitionary(settings));
+        Assert.True(json.setSettingsDictionary(settings));
         Assert.Equal("true", json.GetJsonElementByPropertyName("inverted"));
         Assert.Equal("coil", json.GetJsonElementByPropertyName("sensorName"));
         Assert.Equal([1, 3, 4], JsonSerializer.Deserialize<double[]>(json.GetJsonElementByPropertyName("gainValues")));

@@ -14,19 +14,19 @@ namespace CommunicatorInterface
     /// </summary>
     public enum Payload : byte
     {
-        SetStartOfRange = ((byte)1),
-        SetEndOfRange = ((byte)2),
-        Invert = ((byte)3),
-        StartCalibration = ((byte)4),
-        SetCalibrationPoint = ((byte)5),
-        StopCalibration = ((byte)6),
-        FactoryReset = ((byte)7),
-        StartOutputVoltageCalibration = ((byte)9),
-        StopOutputVoltageCalibration = ((byte)10),
-        StartOutputCurrentCalibration = ((byte)12),
-        StopOutputCurrentCalibration = ((byte)13),
-        StartInputADCCalibration = ((byte)14),
-        StopInputADCCalibration = ((byte)15)
+        SetStartOfRange = 1,
+        SetEndOfRange = 2,
+        Invert = 3,
+        StartCalibration = 4,
+        SetCalibrationPoint = 5,
+        StopCalibration = 6,
+        FactoryReset = 7,
+        StartOutputVoltageCalibration = 9,
+        StopOutputVoltageCalibration = 10,
+        StartOutputCurrentCalibration = 12,
+        StopOutputCurrentCalibration = 13,
+        StartInputADCCalibration = 14,
+        StopInputADCCalibration = 15
     }
 
     public class JsonManager
@@ -156,8 +156,7 @@ namespace CommunicatorInterface
             {
                 _logger.LogInformation("yes");
                 // A JSON null has no text and gives "".
-                ToBeReturned = ObjectToBeSearched[propertyName]?.ToString() ?? "";
-                    return ToBeReturned;
+                return ObjectToBeSearched[propertyName]?.ToString() ?? "";
             }
             if (ObjectToBeSearched.ToDictionary().Keys.Count == 0)
             {
@@ -213,8 +212,7 @@ namespace CommunicatorInterface
                 _Commands = new Dictionary<string, byte>();
                 if (_root != null)
                 {
-                    System.Collections.Generic.Dictionary<string, System.Text.Json.Nodes.JsonNode> JsonCommands = _root["Commands"].AsObject().ToDictionary();
-                    foreach (var (key, node) in JsonCommands)
+                    foreach (var (key, node) in _root["Commands"].AsObject().ToDictionary())
                     {
                         // Values are parsed as float then truncated to byte, e.g. 5.9 becomes 5; a
                         // value over 255 does not fit a byte and the result is not a valid command
@@ -294,7 +292,6 @@ namespace CommunicatorInterface
                                         double[] arraySettings = new double[keyValuePair.Value.AsArray().Count];
                                         for (int i = 0; i < arraySettings.Length; i++)
                                         {
-                                            keyValuePair.Value.AsArray()[i].GetValue<double>().ToString();
                                             arraySettings[i] = keyValuePair.Value.AsArray()[i].GetValue<double>();
                                         }
                                         
@@ -350,7 +347,7 @@ namespace CommunicatorInterface
                         {
                             // Every number becomes a double, so integers are written back as
                             // doubles.
-                            Setting _setting = new(keyValuePair.Key, (object)JsonSerializer.Deserialize<double>(keyValuePair.Value.AsValue()), logicStateOfConfig, typeof(double), "", -1, false, null);
+                            Setting _setting = new(keyValuePair.Key, JsonSerializer.Deserialize<double>(keyValuePair.Value.AsValue()), logicStateOfConfig, typeof(double), "", -1, false, null);
                             result.Add(_setting);
                             break;
                         }
@@ -359,14 +356,14 @@ namespace CommunicatorInterface
                         {
                             // Booleans are offered as a two-choice list with the current value
                             // first.
-                            Setting _setting = new(keyValuePair.Key, (object)true, logicStateOfConfig, typeof(bool), "", -1, true, new object[] { true, false });
+                            Setting _setting = new(keyValuePair.Key, true, logicStateOfConfig, typeof(bool), "", -1, true, new object[] { true, false });
                             result.Add(_setting);
                             break;
                         }
 
                     case JsonValueKind.False:
                         {
-                            Setting _setting = new(keyValuePair.Key, (object)false, logicStateOfConfig, typeof(bool), "", -1, true, new object[] { false, true });
+                            Setting _setting = new(keyValuePair.Key, false, logicStateOfConfig, typeof(bool), "", -1, true, new object[] { false, true });
                             result.Add(_setting);
                             break;
                         }
@@ -431,7 +428,7 @@ namespace CommunicatorInterface
             return settings;
         }
 
-        public bool setSettingsDicitionary(List<Setting> settings)
+        public bool setSettingsDictionary(List<Setting> settings)
         {
             updateSettings(settings);
             this.settings = settings;
@@ -500,8 +497,7 @@ namespace CommunicatorInterface
                 else if(setting.type == typeof(bool))
                 {
                     // Reads the bool from values[0] as 1 for true, not from value.
-                    bool b = (setting.values[0] == 1);
-                    jsonObject[setting.name] = b;
+                    jsonObject[setting.name] = setting.values[0] == 1;
 
                 }
                 else if (setting.type == typeof(string))
@@ -546,8 +542,7 @@ namespace CommunicatorInterface
                 {
                     case 4:
                         {
-                            var tag2 = parts[2];
-                            strings.Add(tag2);
+                            strings.Add(parts[2]);
                             break;
                         }
                 }

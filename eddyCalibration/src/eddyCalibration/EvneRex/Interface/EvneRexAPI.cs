@@ -70,10 +70,10 @@ public class EvneRexAPI
                 {
                     _logger.LogInformation(b.ToString());
                 }
-                // The device must answer the keep-alive with opcode 7 before INIT is sent; the
+                // The device must answer the keep-alive with KEEP_ALIVE before INIT is sent; the
                 // INIT reply's length field then gives the size of the device's JSON description.
-                if (response.Length > 0 && response[0] == 7 &&
-                    _genericCommunicationFunctions.SendOPcode(Interface.OPCode.INIT))
+                if (response.Length > 0 && response[0] == (byte)OPCode.KEEP_ALIVE &&
+                    _genericCommunicationFunctions.SendOPcode(OPCode.INIT))
                 {
                     var length = _genericCommunicationFunctions.WaitForACK();
                     if (_genericCommunicationFunctions.ReadJSON(length))
@@ -138,7 +138,7 @@ public class EvneRexAPI
                     // The mutex is released on every path before ConnectionDied, so event handlers
                     // may call API methods that take the mutex.
                     Mutex.ReleaseMutex();
-                    if (response.Length == 0 || response[0] != 7)
+                    if (response.Length == 0 || response[0] != (byte)OPCode.KEEP_ALIVE)
                     {
                             ConnectionDied();
                             Debug.WriteLine("Wrong OPCode received in response to keep alive");

@@ -35,10 +35,10 @@ internal struct ConnectionInformation
         this.timeout = timeout;
         serialPort.ErrorReceived += ErrorReceivedHandler;
         serialPort.PinChanged += PinChangedHandler;
-        serialPort.Disposed += Test;
+        serialPort.Disposed += DisposedHandler;
     }
 
-    private void Test(object? sender, EventArgs e)
+    private void DisposedHandler(object? sender, EventArgs e)
     {
         _logger.LogInformation("Disposed");
     }
@@ -190,7 +190,7 @@ public class GenericCommunicationFunctions
             {
                 return false; // Dispose was called. Thats why we need "try"
             }
-        }, TimeSpan.FromSeconds((double)_connectionInformation.timeout));
+        }, TimeSpan.FromSeconds(_connectionInformation.timeout));
     }
 
 
@@ -212,7 +212,6 @@ public class GenericCommunicationFunctions
             // On a read failure an empty array is returned, as for bytes that never came.
             return Array.Empty<byte>();
         }
-        string b = bytes.Aggregate("", (current, b) => current + (char)b);
         return bytes;
         
     }
@@ -238,7 +237,6 @@ public class GenericCommunicationFunctions
                 _logger.LogError("There was an error while reading from the port");
                 return Array.Empty<byte>();
             }
-            string b = bytes.Aggregate("", (current, b) => current + (char)b);
             return bytes;
             
         }
@@ -263,20 +261,18 @@ public class GenericCommunicationFunctions
             errorCode = SendOPcode(OPCode.STREAM) ? 0 : 1;
             if (WaitForNBytes(3))
             {
-                byte[] responseBytes = new byte[3];
-                responseBytes = ReadNBytes(3);
+                byte[] responseBytes = ReadNBytes(3);
                 // An empty reply means the wait timed out, so the header bytes must not be
                 // indexed.
                 if (responseBytes.Length < 1)
                     return -1; // Connection error
                 print(3); 
-                if(responseBytes[0] == 3) // OP Code for streaming data received
+                if(responseBytes[0] == (byte)OPCode.STREAM) // OP Code for streaming data received
                 {
                     Console.WriteLine("The correct OP code for data streaming was received");
                     // Length is little-endian across bytes 1 and 2: header 03 10 01 gives 0x0110 =
                     // 272 data bytes.
                     int length = ((responseBytes[2] & 255) << 8) | (responseBytes[1] & 255);
-                    byte[] data2 = new byte[length];
                     ReadNBytes(length);
                     // Read_Data is async void and not awaited, so it keeps reading the port stream
                     // in the background after StartRead returns.
@@ -344,9 +340,9 @@ public class GenericCommunicationFunctions
                 // A frame may arrive across several reads, so each read waits until its whole
                 // buffer is filled.
                 await s.ReadExactlyAsync(Header, 0, Header.Length);
-                // Any header other than the streaming opcode 3 ends the loop; 4 is the opcode for
-                // the end of streaming.
-                if (Header[0] != 3)
+                // Any header other than the streaming opcode ends the loop; TERMINATE marks the end
+                // of streaming.
+                if (Header[0] != (byte)OPCode.STREAM)
                     break;
                 int length = ((Header[2] & 255) << 8) | (Header[1] & 255);
                 byte[] data = new byte[length];
@@ -371,7 +367,7 @@ public class GenericCommunicationFunctions
             return;
         }
 
-        if (Header[0] == 4)
+        if (Header[0] == (byte)OPCode.TERMINATE)
         {
             print("The OPcode for ending the data streaming was received");
         }
@@ -418,10 +414,10 @@ public class GenericCommunicationFunctions
 
     public bool SendCommand(byte command)
     {
-        // Command frame: opcode 5, length 1 in little-endian, then the command byte as the
-        // one-byte payload.
+        // Command frame: the COMMAND opcode, length 1 in little-endian, then the command byte as
+        // the one-byte payload.
         return SendData([
-            5,
+            (byte)OPCode.COMMAND,
             1,
             0,
             command
@@ -433,23 +429,23 @@ public class GenericCommunicationFunctions
         byte[] bytes = BitConverter.GetBytes(value);
         // Length is 1 + 4 = 5 for the command byte plus the float's bytes in machine byte order;
         // the payload stays under 256 bytes, so the high length byte is 0.
-        byte[] response = new[]
+        byte[] toSend = new[]
         {
-            (byte)5,
+            (byte)OPCode.COMMAND,
             (byte)(1 + bytes.Length),
             (byte)0,
             command
         }.Concat(bytes).ToArray();
-        return SendData(response);
+        return SendData(toSend);
     }
 
     public bool SendJson(byte[] bytes)
     {
-        // JSON frame: opcode 2 then the payload length in little-endian, e.g. 300 bytes gives 02
-        // 2C 01; payloads over 65535 bytes have their length truncated.
+        // JSON frame: the SEND_JSON opcode then the payload length in little-endian, e.g. 300 bytes
+        // gives 02 2C 01; payloads over 65535 bytes have their length truncated.
         byte[] toSend = new[]
         {
-            (byte)2,
+            (byte)OPCode.SEND_JSON,
             (byte)(bytes.Length & byte.MaxValue),
             (byte)(bytes.Length >> 8 & byte.MaxValue),
         }.Concat(bytes).ToArray();
@@ -464,7 +460,7 @@ public class GenericCommunicationFunctions
         byte[] json = _jsonManager.JSON2ByteArray();
         byte[] bytesToSend = new[]
         {
-            (byte)2,
+            (byte)OPCode.SEND_JSON,
             (byte)(json.Length & byte.MaxValue),
             (byte)(json.Length >> 8 & byte.MaxValue),
         }.Concat(json).ToArray();
@@ -484,25 +480,22 @@ public class GenericCommunicationFunctions
     /// </summary>
     public int WaitForACK()
     {
-        byte[] response;
-        response = ReadNBytes(3);
+        byte[] response = ReadNBytes(3);
         if (response.Length == 0)
             return 0;
         
         return response[0] switch
         {
-            2 => CheckACK(response),
-            254 => 2,
-            6 => 1,
+            (byte)OPCode.SEND_JSON => CheckACK(response),
+            (byte)OPCode.ACCEPT => 2,
+            (byte)OPCode.DENY => 1,
             _ => 0
         };
     }
 
     private int CheckACK(byte[] data)
     {
-        int length = ((data[2] & 255) << 8) | (data[1] & 255);
-        
-        return length;
+        return ((data[2] & 255) << 8) | (data[1] & 255);
     }
 
     public int ProcessNumPointsValue(byte[] response)
@@ -574,7 +567,7 @@ public class GenericCommunicationFunctions
     }
     public bool SetSettings(List<Setting> settings)
     {
-        return _jsonManager.setSettingsDicitionary(settings);
+        return _jsonManager.setSettingsDictionary(settings);
     }
 
     public List<Setting> GetInitialSettingList()

@@ -92,9 +92,9 @@ public class Setting
         public override string ToString()
         {
             string values = "";
-            foreach (var value1 in this.values)
+            foreach (var number in this.values)
             {
-                values += value1 + " ;";
+                values += number + " ;";
             }
             if (key == "")
             {

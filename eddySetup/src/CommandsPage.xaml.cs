@@ -80,13 +80,13 @@ namespace eddySetup
                     listButton.Style = (Style)FindResource("CommandButton");
 
                     var buttonGrid = new Grid();
-                    var columnDefinition = new ColumnDefinition();
-                    var columnDefinition2 = new ColumnDefinition();
+                    var buttonColumn = new ColumnDefinition();
+                    var iconColumn = new ColumnDefinition();
                     // The first column gets a fixed width. Without it, the second column takes the
                     // same width as the first and there is no room for the icon.
-                    columnDefinition.Width = new GridLength(300);
-                    buttonGrid.ColumnDefinitions.Add(columnDefinition);
-                    buttonGrid.ColumnDefinitions.Add(columnDefinition2);
+                    buttonColumn.Width = new GridLength(300);
+                    buttonGrid.ColumnDefinitions.Add(buttonColumn);
+                    buttonGrid.ColumnDefinitions.Add(iconColumn);
                     buttonGrid.Width = 300;
                     Grid.SetColumn(listButton, 0);
                     buttonGrid.Children.Add(listButton);

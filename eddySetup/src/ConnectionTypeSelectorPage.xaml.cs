@@ -67,8 +67,8 @@ namespace eddySetup
 
 
         private Wpf.Ui.Controls.ListViewItem lvi;
-        private Wpf.Ui.Controls.ListViewItem lvi1;
-        private Wpf.Ui.Controls.ListViewItem lvi2;
+        private Wpf.Ui.Controls.ListViewItem settingsListViewItem;
+        private Wpf.Ui.Controls.ListViewItem commandsListViewItem;
 
 
         private Storyboard loadingAnimation;
@@ -104,11 +104,11 @@ namespace eddySetup
 
             AvailableCOMPorts = new ObservableCollection<string>();
 
-            lvi1 = new Wpf.Ui.Controls.ListViewItem();
-            lvi1.Content = "Settings";
+            settingsListViewItem = new Wpf.Ui.Controls.ListViewItem();
+            settingsListViewItem.Content = "Settings";
 
-            lvi2 = new Wpf.Ui.Controls.ListViewItem();
-            lvi2.Content = "Commands";
+            commandsListViewItem = new Wpf.Ui.Controls.ListViewItem();
+            commandsListViewItem.Content = "Commands";
 
             foreach (string port in SerialPort.GetPortNames())
             {
@@ -237,7 +237,7 @@ namespace eddySetup
 
                     if (connected)
                     {
-                        ChangeUIOnConnectionSuccessfull();
+                        ChangeUIOnConnectionSuccessful();
 
                         Trace.WriteLine("Connected successfully to port " + port);
 
@@ -248,7 +248,7 @@ namespace eddySetup
 
                         _EvneRexAPI.ClosePort();
 
-                        var result = System.Windows.MessageBox.Show(hardware + " configuration error - Connection could not be established", "Connection Error", MessageBoxButton.OK, MessageBoxImage.Error, MessageBoxResult.Yes);
+                        System.Windows.MessageBox.Show(hardware + " configuration error - Connection could not be established", "Connection Error", MessageBoxButton.OK, MessageBoxImage.Error, MessageBoxResult.Yes);
 
 
                         Trace.WriteLine("Connection failed");
@@ -296,7 +296,7 @@ namespace eddySetup
             {
                 for (int i = 0; i < 50; i++)
                 {
-                    if (!_EvneRexAPI.SendCommand((byte)Payload.SetCalibrationPoint, (float)i))
+                    if (!_EvneRexAPI.SendCommand((byte)Payload.SetCalibrationPoint, i))
                     {
                         Trace.WriteLine("Error during setPoint loop iteration number: " + i.ToString());
                         break;
@@ -416,7 +416,7 @@ namespace eddySetup
             COMPortSelector.IsEnabled = false;
         }
 
-        private void ChangeUIOnConnectionSuccessfull()
+        private void ChangeUIOnConnectionSuccessful()
         {
             TabLabel.Content = "TABS";
 

@@ -236,7 +236,6 @@ namespace eddySetup
                     lastEdited = item;
 
 
-                    int children = VisualTreeHelper.GetChildrenCount(tb);
                     // The editing template holds a single TextBox, so the first visual child is
                     // expected to be it.
                     var child = VisualTreeHelper.GetChild(tb, 0);
@@ -285,8 +284,7 @@ namespace eddySetup
         {
             if (s.type == typeof(bool))
             {
-                bool val;
-                return bool.TryParse(Value, out val);
+                return bool.TryParse(Value, out _);
             }
             else if (s.type == typeof(string))
             {
@@ -303,8 +301,7 @@ namespace eddySetup
             }
             else
             {
-                double val1;
-                return double.TryParse(Value, System.Globalization.CultureInfo.InvariantCulture, out val1);
+                return double.TryParse(Value, System.Globalization.CultureInfo.InvariantCulture, out _);
             }
         }
 
@@ -339,16 +336,16 @@ namespace eddySetup
             //converts to double and sends - grouped setting depend on Key
             for (var i = 0; i < SettingsObservable.Count; i++)
             {
-                int pt = -1;
+                int settingsIndex = -1;
                 // Rows of split arrays are found in Settings by their name, other rows by their
                 // key. findIndex returns 0 when nothing matches.
                 if (SettingsObservable[i].name != "")
                 {
-                    pt = findIndex(SettingsObservable[i].name);
+                    settingsIndex = findIndex(SettingsObservable[i].name);
                 }
                 else
                 {
-                    pt = findIndex(SettingsObservable[i].key);
+                    settingsIndex = findIndex(SettingsObservable[i].key);
                 }
 
                 if (SettingsObservable[i].tags.Contains(SettingTag.Dropdown))
@@ -368,29 +365,29 @@ namespace eddySetup
                         elem.values[j] = double.Parse(elem.DropdownArray[j]?.ToString() ?? "");
                     }
 
-                    updatedSettings[pt] = elem;
+                    updatedSettings[settingsIndex] = elem;
 
                 }
                 else if (SettingsObservable[i].key == "")
                 {
-                    updatedSettings[pt] = SettingsObservable[i];
+                    updatedSettings[settingsIndex] = SettingsObservable[i];
                     // Boolean values are sent as numbers: "True" becomes 1 and "False" becomes 0,
                     // both in values[0].
                     if (SettingsObservable[i].value == "True" || SettingsObservable[i].value == "False")
                     {
-                        updatedSettings[pt].values[0] = (SettingsObservable[i].value == "True") ? 1 : 0;
+                        updatedSettings[settingsIndex].values[0] = (SettingsObservable[i].value == "True") ? 1 : 0;
                     }
                     else if (SettingsObservable[i].type == typeof(string[]))
                     {
-                        updatedSettings[pt].stringValues[0] = SettingsObservable[i].value;
+                        updatedSettings[settingsIndex].stringValues[0] = SettingsObservable[i].value;
                     }
                     else if (SettingsObservable[i].type == typeof(string))
                     {
-                        updatedSettings[pt].value = SettingsObservable[i].value;
+                        updatedSettings[settingsIndex].value = SettingsObservable[i].value;
                     }
                     else
                     {
-                        updatedSettings[pt].values[0] = double.Parse(SettingsObservable[i].value, System.Globalization.CultureInfo.InvariantCulture);
+                        updatedSettings[settingsIndex].values[0] = double.Parse(SettingsObservable[i].value, System.Globalization.CultureInfo.InvariantCulture);
                     }
                 }
                 else
@@ -400,8 +397,8 @@ namespace eddySetup
                     //3. we setup the new setting and write it in the updated list of settings
                     string currentKey = SettingsObservable[i].key;
                     bool parsingError = true;
-                    List<string> lst = new List<string>();
-                    List<double> lst2 = new List<double>();
+                    List<string> stringValues = new List<string>();
+                    List<double> doubleValues = new List<double>();
                     // Consecutive rows sharing currentKey are gathered into one array setting. i
                     // advances with each row, and the final i-- leaves it on the group's last row,
                     // so the outer loop's i++ moves on to the next group.
@@ -411,7 +408,7 @@ namespace eddySetup
                         {
                             // Rows are read through i rather than j; both advance together here,
                             // so they point at the same row.
-                            lst.Add(SettingsObservable[i].value);
+                            stringValues.Add(SettingsObservable[i].value);
                             i++;
                             
                             // The group ends at the end of the list, at a row without a key, or at
@@ -419,19 +416,19 @@ namespace eddySetup
                             if(i >= SettingsObservable.Count || SettingsObservable[i].key == "" || SettingsObservable[i].key != currentKey)
                             {
                                 i--;
-                                Setting tsr;
+                                Setting groupedSetting;
 
                                 if (!SettingsObservable[i].IsDropdown)
                                 {
-                                    tsr = new Setting(currentKey, lst.ToArray(), SettingsObservable[i].tags, typeof(string[]));
+                                    groupedSetting = new Setting(currentKey, stringValues.ToArray(), SettingsObservable[i].tags, typeof(string[]));
                                 }
                                 else
                                 {
                                     // A dropdown group keeps its DropdownArray in the rebuilt
                                     // setting.
-                                    tsr = new Setting(currentKey, lst.ToArray(), SettingsObservable[i].tags, typeof(string[]), "", -1, true, SettingsObservable[i].DropdownArray);
+                                    groupedSetting = new Setting(currentKey, stringValues.ToArray(), SettingsObservable[i].tags, typeof(string[]), "", -1, true, SettingsObservable[i].DropdownArray);
                                 }
-                                updatedSettings[pt] = tsr;                                
+                                updatedSettings[settingsIndex] = groupedSetting;                                
                                 parsingError= false;
                                 break;
 
@@ -439,25 +436,25 @@ namespace eddySetup
                         }
                         else if (SettingsObservable[j].type == typeof(double))
                         {
-                            lst2.Add(double.Parse(SettingsObservable[i].value, System.Globalization.CultureInfo.InvariantCulture));
+                            doubleValues.Add(double.Parse(SettingsObservable[i].value, System.Globalization.CultureInfo.InvariantCulture));
                             i++;
 
                             if (i >= SettingsObservable.Count || SettingsObservable[i].key == "" || SettingsObservable[i].key != currentKey)
                             {
                                 i--;
-                                Setting tsr;
+                                Setting groupedSetting;
 
                                 if (!SettingsObservable[i].IsDropdown)
                                 {
-                                    tsr = new Setting(currentKey, lst2.ToArray(), SettingsObservable[i].tags, typeof(double[]));
+                                    groupedSetting = new Setting(currentKey, doubleValues.ToArray(), SettingsObservable[i].tags, typeof(double[]));
                                 }
                                 else
                                 {
-                                    tsr = new Setting(currentKey, lst2.ToArray(), SettingsObservable[i].tags, typeof(double[]), "", -1, true, SettingsObservable[i].DropdownArray);
+                                    groupedSetting = new Setting(currentKey, doubleValues.ToArray(), SettingsObservable[i].tags, typeof(double[]), "", -1, true, SettingsObservable[i].DropdownArray);
                                 }
                                 
 
-                                updatedSettings[pt] = tsr;
+                                updatedSettings[settingsIndex] = groupedSetting;
                                 parsingError = false;
                                 break;
                             }

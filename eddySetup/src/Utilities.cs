@@ -10,11 +10,10 @@ public class Utilities : IValueConverter
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
     {
         // First check specific data types
-        if (value is double)
+        if (value is double val)
         {
             // Whole doubles gain a ".0" suffix, so 3 shows as "3.0" and 2.5 stays "2.5", in any
             // culture.
-            var val = (double)value;
             return (val.ToString(CultureInfo.InvariantCulture) ?? "").Contains('.') ? val.ToString(CultureInfo.InvariantCulture) ?? "" : val.ToString(CultureInfo.InvariantCulture) + ".0";
         }
 
@@ -24,9 +23,9 @@ public class Utilities : IValueConverter
         }
 
         // Catch-all for strings
-        if (value is string)
+        if (value is string text)
         {
-            return FormatCamelCase((string)value);
+            return FormatCamelCase(text);
         }
 
         // Otherwise do nothing (otherwise we throw an error when we click Edit)

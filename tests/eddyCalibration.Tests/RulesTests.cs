@@ -7,12 +7,12 @@ using Microsoft.Extensions.Logging.Abstractions;
 namespace eddyCalibration.Tests;
 
 /// <summary>
-/// The rules the jobs rest on: name postfixes, the kinds of setting, rebuilding Settings and the
-/// mapping of the device's replies.
+/// The rules the library's calls rest on: name postfixes, the kinds of setting, rebuilding
+/// Settings and the mapping of the device's replies.
 /// </summary>
 public class RulesTests
 {
-    private static readonly string Description = LibraryJobsTests.Description;
+    private static readonly string Description = LibraryTests.Description;
 
     private static JsonManager Load()
     {

@@ -8,9 +8,9 @@ using Microsoft.Extensions.Logging.Abstractions;
 namespace eddyCalibration.Tests;
 
 /// <summary>
-/// The library's jobs, run as its callers run them, against a fresh sensor stand-in for each test.
+/// The library, called as its callers call it, against a fresh sensor stand-in for each test.
 /// </summary>
-public sealed class LibraryJobsTests : IDisposable
+public sealed class LibraryTests : IDisposable
 {
     internal static readonly string Description = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "debug.txt"));
     private readonly SensorStandIn _sensor = new(Description, Path.Combine(Directory.CreateTempSubdirectory().FullName, "port"));

@@ -292,7 +292,7 @@ namespace eddySetup
                 {
                     // Allowed characters run from space (32) to tilde (126). Anything outside that
                     // range, including non-ASCII letters, rejects the whole string.
-                    if (val < (byte)' ' || val > (byte)'~') //forbidden ASCII symbols start at "space" and end at "~"
+                    if (val < ' ' || val > '~') //forbidden ASCII symbols start at "space" and end at "~"
                     {
                         return false;
                     }
